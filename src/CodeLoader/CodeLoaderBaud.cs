@@ -1,0 +1,7 @@
+namespace CodeLoader
+{
+	public enum CodeLoaderBaud
+	{
+		DataBaud
+	}
+}

@@ -1,0 +1,4 @@
+namespace CodeLoader
+{
+	public record CodeLoaderReport(string Message, CodeLoaderStatus Status);
+}

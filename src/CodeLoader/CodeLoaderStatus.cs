@@ -1,0 +1,4 @@
+namespace CodeLoader
+{
+	public record CodeLoaderStatus(SectionType Section, SectionUpdateStatus Status);
+}

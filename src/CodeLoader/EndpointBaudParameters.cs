@@ -1,0 +1,4 @@
+namespace CodeLoader
+{
+	public record EndpointBaudParameters(int DataBaud);
+}

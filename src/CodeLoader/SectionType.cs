@@ -1,0 +1,10 @@
+namespace CodeLoader
+{
+	public enum SectionType
+	{
+		Unknown,
+		Image,
+		Configuration,
+		FrontEnd
+	}
+}

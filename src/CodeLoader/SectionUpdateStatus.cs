@@ -1,0 +1,8 @@
+namespace CodeLoader
+{
+	public enum SectionUpdateStatus
+	{
+		Active,
+		Complete
+	}
+}

@@ -1,0 +1,6 @@
+namespace UeConfiguration
+{
+	public class UeConfigurationDefinition
+	{
+	}
+}

@@ -1,0 +1,6 @@
+using Neul.Primitives;
+
+namespace UeConfiguration
+{
+	public record UeConfigurationKeyValueItem(FirmwareCoreLogical Core, string Key, string Value);
+}
