@@ -64,10 +64,10 @@ namespace CodeLoaderManagers
 		{
 			var endPoint = new CodeLoaderEndpoint(PortAddress, _baudParameters, _throttling);
 			endPoint.Open(CodeLoaderBaud.DataBaud);
-			_codeLoaderSession = CodeLoaderSession.NewSession(endPoint, _codeLoaderReporter);
-			RunAnyResetExecutable();
 			try
 			{
+				_codeLoaderSession = CodeLoaderSession.NewSession(endPoint, _codeLoaderReporter);
+				RunAnyResetExecutable();
 				// Reading needs no particular chip, so the default chip type is passed.
 				await _codeLoaderSession.EstablishCommsAsync(_connectionMode, default(ChipType));
 				await operation();

@@ -78,10 +78,10 @@ namespace CodeLoaderManagers
 		{
 			var endPoint = new CodeLoaderEndpoint(PortAddress, _baudParameters, _throttling);
 			endPoint.Open(CodeLoaderBaud.DataBaud);
-			_codeLoaderSession = CodeLoaderSession.NewSession(endPoint, _codeLoaderReporter);
-			RunAnyResetExecutable();
 			try
 			{
+				_codeLoaderSession = CodeLoaderSession.NewSession(endPoint, _codeLoaderReporter);
+				RunAnyResetExecutable();
 				await _codeLoaderSession.EstablishCommsAsync(_connectionMode, PackageInfo.TargetChip);
 				await operation();
 				if (_endPolicy == SessionTerminationPolicy.ExitCodeloader)

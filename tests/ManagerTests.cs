@@ -57,7 +57,7 @@ public class ManagerTests : IProgress<CodeLoaderReport>, IDisposable
 	UpdaterManager Updater(string package = Full, SessionTerminationPolicy end = default, string reset = null) =>
 		new(_port, package == "" ? "" : Package(package), this, Connection, new(115200), new(16, TimeSpan.FromMilliseconds(1)), reset, end);
 
-	ExtractorManager Extractor() => new(_port, this, Connection, new(115200), new(16, TimeSpan.Zero), null, default);
+	ExtractorManager Extractor(string reset = null) => new(_port, this, Connection, new(115200), new(16, TimeSpan.Zero), reset, default);
 
 	async Task<UeConfigurationKeyValueItem[]> Keys(FirmwareCoreLogical? core = null)
 	{
@@ -127,6 +127,11 @@ public class ManagerTests : IProgress<CodeLoaderReport>, IDisposable
 	{
 		await Updater(reset: "uname").Probe();
 		Assert.Equal(new CodeLoaderReport("Linux", new(SectionType.Unknown, SectionUpdateStatus.Active)), _reports[0]);
+		// A tool that fails to start still leaves the port closed.
+		await Assert.ThrowsAnyAsync<Exception>(() => Updater(reset: "/missing").Probe());
+		await Assert.ThrowsAnyAsync<Exception>(() => Extractor("/missing").GetFec(_ => { }));
+		var terminal = new FileInfo(_port).LinkTarget;
+		Assert.DoesNotContain(new DirectoryInfo("/proc/self/fd").GetFileSystemInfos(), fd => fd.LinkTarget == terminal);
 	}
 
 	[Theory]
